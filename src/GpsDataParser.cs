@@ -4,6 +4,14 @@ using System.Text;
 
 namespace ValnoRia
 {
+    public struct GPS_INFO
+    {
+        public uint iTime_Hour, iTime_Min, iTime_Sec;
+        public uint iDate_Year, iDate_Month, iDate_Day;
+        public char bNSId, bEWId;
+        public float fLatitude, fLongitude, fSpeed;
+    }
+
     class GpsDataParser
     {
         public enum eMovieType
