@@ -255,14 +255,10 @@ namespace ValnoRia
             //get movie's full path in play list
             String szFullpath = ((FileListData)lst_movie_files.Items[index]).strFileName;
 
-            // when movie change, need to extract all GPS from movie file and store to searchable list
-            if (index != _iPlayIndexInList)
-            {
-                // GPS data is extracted only when a different clip is chosen. Replaying the same
-                // index keeps what was already read.
-                GpsDataParser.ExtractGpsInfo(szFullpath);
-                _iPlayIndexInList = index;  //record new index.
-            }
+            // extract all GPS from every movie file that opens and store to searchable list: after
+            // a removal, another clip can stand at the same index.
+            GpsDataParser.ExtractGpsInfo(szFullpath);
+            _iPlayIndexInList = index;  //record new index.
 
             //re-init new movie seek position
             _sld_seek.Value = 0;
@@ -1038,8 +1034,8 @@ namespace ValnoRia
                 else
                 {
                     lbl_unit.Content = "KMH";
-                    // Scales the stored speed by 1.852. A stored 10.0 shows as 18.52.
-                    fSpeed = gpsDataInfo.fSpeed * 1.852f;
+                    // Scales the stored mph by 1.609344 to km/h. A stored 10.0 shows as 16.09.
+                    fSpeed = gpsDataInfo.fSpeed * 1.609344f;
                 }
 
                 lbl_lat.Content = gpsDataInfo.fLatitude.ToString("F5");
