@@ -79,6 +79,11 @@ namespace ValnoRia
                 {
                     return true;
                 }
+                else if (_iTmpBlockSize == 0)
+                {
+                    //size 0: the block runs to the end of file, nothing follows it
+                    return false;
+                }
                 else
                 {
                     _iSeekPos += _iTmpBlockSize;
@@ -330,7 +335,7 @@ namespace ValnoRia
                 }
                 _arrGpsData[i].fLongitude = Math.Abs((BitConverter.ToSingle(_bTmp, 32) - 2199.1987f) * 0.5f) * f;
                 _arrGpsData[i].fSpeed = BitConverter.ToSingle(_bTmp, 36);
-                _arrGpsData[i].iTime_Hour = (uint)BitConverter.ToInt32(_bTmp, 0) + (uint)((int)_arrGpsData[i].fLongitude / 15);
+                _arrGpsData[i].iTime_Hour = (uint)((BitConverter.ToInt32(_bTmp, 0) + (int)_arrGpsData[i].fLongitude / 15 + 24) % 24);
                 _arrGpsData[i].iTime_Min = (uint)BitConverter.ToInt32(_bTmp, 4);
                 _arrGpsData[i].iTime_Sec = (uint)BitConverter.ToInt32(_bTmp, 8);
                 _arrGpsData[i].iDate_Year = (uint)BitConverter.ToInt32(_bTmp, 12) + 2000;

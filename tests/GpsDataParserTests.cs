@@ -95,12 +95,14 @@ public class GpsDataParserTests : IDisposable
     [Fact]
     public void Mp4ClipReadsShiftedCoordinatesAndLocalHour()
     {
-        byte[] head = Ftyp("mp42").Concat(Atom("moov", GpsAtom(4096, 2))).ToArray();
+        byte[] head = Ftyp("mp42").Concat(Atom("moov", GpsAtom(4096, 4))).ToArray();
         string path = Clip(head, 4096,
             Record(3, 19, 'E', F(187.98216f + 3 * 35.5f), F(2199.1987f + 2 * 139.7f), F(30.5f)),
-            Record(12, 19, 'W', F(187.98216f + 3 * 40.5f), F(2199.1987f + 2 * 74f), F(0f)));
+            Record(12, 19, 'W', F(187.98216f + 3 * 40.5f), F(2199.1987f + 2 * 74f), F(0f)),
+            Record(20, 19, 'E', F(200f), F(2199.1987f + 2 * 139.7f), F(0f)),
+            Record(2, 19, 'W', F(200f), F(2199.1987f + 2 * 74f), F(0f)));
 
-        Assert.Equal(2, GpsDataParser.ExtractGpsInfo(path));
+        Assert.Equal(4, GpsDataParser.ExtractGpsInfo(path));
 
         GPS_INFO east = GpsDataParser.GetNextGpsData(0);
         Assert.Equal(35.5f, east.fLatitude, 3);
@@ -113,6 +115,10 @@ public class GpsDataParserTests : IDisposable
         Assert.Equal(40.5f, west.fLatitude, 3);
         Assert.Equal(-74f, west.fLongitude, 3);
         Assert.Equal(8u, west.iTime_Hour);    // 12 - 74 / 15
+
+        // The local hour wraps past midnight both ways.
+        Assert.Equal(5u, GpsDataParser.GetNextGpsData(2).iTime_Hour);   // 20 + 9
+        Assert.Equal(22u, GpsDataParser.GetNextGpsData(3).iTime_Hour);  // 2 - 4
     }
 
     [Fact]
