@@ -530,10 +530,14 @@ namespace ValnoRia
             lst_movie_files.ItemsSource = this._arrtemp;
 
             // Starts the first dropped file only when nothing is playing. Otherwise the files are
-            // just queued.
+            // queued and the controls updated, so Next is enabled past the playing clip.
             if (_iVideoMode == 0)
             {
                 PlayNewMovie(iLPItems);
+            }
+            else
+            {
+                UpdateControls();
             }
         }
 
@@ -1022,6 +1026,12 @@ namespace ValnoRia
                     _sld_seek.Value = movie_player.Position.TotalMilliseconds;
                 }
 
+                //a movie without GPS records has nothing to show
+                if (GpsDataParser.GpsEntryCount == 0)
+                {
+                    return;
+                }
+
                 //find GPS info of now position
                 GPS_INFO gpsDataInfo = GpsDataParser.GetNextGpsData((int)(fdCurPostiion + 0.5));
 
@@ -1148,7 +1158,7 @@ namespace ValnoRia
             {
                 routData.Add(new List<GPS_INFO>() { gpsData[0] });
 
-                for (int j = 0; j < gpsData.Count; j++)
+                for (int j = 1; j < gpsData.Count; j++)
                 {
                     GPS_INFO g1 = gpsData[j];
 
@@ -1158,7 +1168,8 @@ namespace ValnoRia
                     }
                     else
                     {
-                        for (int k = 0; k < routData.Count; k++)
+                        // gpsData is in time order, so only the newest segment can take the fix.
+                        int k = routData.Count - 1;
                         {
                             List<GPS_INFO> list = routData[k];
                             GPS_INFO item = list[list.Count - 1];
