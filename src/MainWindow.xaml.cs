@@ -47,8 +47,8 @@ namespace ValnoRia
         /// </summary>
         private int _iPlayIndexInList = -1;   //indicate which moviie are playing
         private double _fdVolume = 100.0;
-        private RgvpSlider _sld_seek = new RgvpSlider();
-        private RgvpSlider _sld_vol = new RgvpSlider();
+        private DragSlider _sld_seek = new DragSlider();
+        private DragSlider _sld_vol = new DragSlider();
         /// <summary>
         /// Set before reloading a clip so that OnMovieOpened pauses it at once instead of leaving
         /// it playing.

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 
 namespace ValnoRia
 {
-    internal class RgvpSlider : Slider
+    internal class DragSlider : Slider
     {
         protected override void OnPreviewMouseMove(MouseEventArgs e)
         {
