@@ -38,7 +38,7 @@ namespace ValnoRia
         /// Backing list of the playlist grid. A grid index always equals the index in this list,
         /// which the removal code relies on.
         /// </summary>
-        List<FileListData> _arrtemp = new List<FileListData>();
+        List<FileListData> _arrPlayList = new List<FileListData>();
         private bool _is1stPlay = true;
 
         private DispatcherTimer _timer;
@@ -212,14 +212,14 @@ namespace ValnoRia
                         newData.strFileName = szCompareFullFileName;
                         newData.strDate = file.LastWriteTime.ToString();
                         newData.strSize = ((double)(file.Length) / (1024.0*1024.0)).ToString("f1") + "M";
-                        _arrtemp.Add(newData);
+                        _arrPlayList.Add(newData);
                     }
                 }
             }
             // List<T> raises no change notifications. Clearing and resetting ItemsSource makes the
             // grid re-read it.
             lst_movie_files.ItemsSource = null;
-            lst_movie_files.ItemsSource = this._arrtemp;
+            lst_movie_files.ItemsSource = this._arrPlayList;
 
             // iLPItems is the count before adding, so it is the index of the first new file. If
             // nothing new was added, that index is out of range and PlayNewMovie returns.
@@ -513,7 +513,7 @@ namespace ValnoRia
                             newData.strFileName = fileStrs[i];
                             newData.strDate = file.LastWriteTime.ToString();
                             newData.strSize = ((double)(file.Length) / (1024.0 * 1024.0)).ToString("f1") + "M";
-                            _arrtemp.Add(newData);
+                            _arrPlayList.Add(newData);
                             iNewItems++;
                         }
                     }
@@ -527,7 +527,7 @@ namespace ValnoRia
             }
 
             lst_movie_files.ItemsSource = null;
-            lst_movie_files.ItemsSource = this._arrtemp;
+            lst_movie_files.ItemsSource = this._arrPlayList;
 
             // Starts the first dropped file only when nothing is playing. Otherwise the files are
             // queued and the controls updated, so Next is enabled past the playing clip.
@@ -878,9 +878,9 @@ namespace ValnoRia
             {
                 //remove current playing movie, stop 1st and play another
                 OnBtnStop(null, null);
-                _arrtemp.RemoveAt(_iPlayIndexInList);
+                _arrPlayList.RemoveAt(_iPlayIndexInList);
                 lst_movie_files.ItemsSource = null;
-                lst_movie_files.ItemsSource = this._arrtemp;
+                lst_movie_files.ItemsSource = this._arrPlayList;
 
                 iItems = lst_movie_files.Items.Count;
 
@@ -905,9 +905,9 @@ namespace ValnoRia
                 // Removing another clip keeps the selection at the same position, clamped to the
                 // last row.
                 iIndex = lst_movie_files.SelectedIndex;
-                _arrtemp.RemoveAt(lst_movie_files.SelectedIndex);
+                _arrPlayList.RemoveAt(lst_movie_files.SelectedIndex);
                 lst_movie_files.ItemsSource = null;
-                lst_movie_files.ItemsSource = this._arrtemp;
+                lst_movie_files.ItemsSource = this._arrPlayList;
 
                 iItems = lst_movie_files.Items.Count;
 
