@@ -25,7 +25,7 @@ namespace ValnoRia
         private static byte[] _bTmp = new byte[60];
         private static int[] _arrOffsets = new int[7200];
 
-        private static int _iMovieType = (int)eMovieType.unknown;
+        private static eMovieType _eMovieType = eMovieType.unknown;
         private static int _iGpsEntryCount = 0;
         private static GPS_INFO[] _arrGpsData = new GPS_INFO[7200];
 
@@ -92,7 +92,7 @@ namespace ValnoRia
             }
         }
 
-        private static int CheckMovieType(String strFullName)
+        private static eMovieType CheckMovieType(String strFullName)
         {
             FileStream fs;
             String strFormat;
@@ -100,17 +100,17 @@ namespace ValnoRia
             fs = File.Open(strFullName, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (fs == null)
             {
-                return (int)eMovieType.unknown;
+                return eMovieType.unknown;
             }
             if (fs.Read(_bTmp, 0, 12) != 12)
             {
                 fs.Close();
-                return (int)eMovieType.unknown;
+                return eMovieType.unknown;
             }
             if (!(Encoding.ASCII.GetString(_bTmp, 4, 4)).Equals("ftyp"))
             {
                 fs.Close();
-                return (int)eMovieType.unknown;
+                return eMovieType.unknown;
             }
             strFormat = Encoding.ASCII.GetString(_bTmp, 8, 4);
             if (strFormat.Equals("qt  "))
@@ -119,23 +119,23 @@ namespace ValnoRia
                 if (!FindTagName(fs, "moov"))
                 {
                     fs.Close();
-                    return (int)eMovieType.unknown;
+                    return eMovieType.unknown;
                 }
                 _iSeekPos += 8;
                 if (!FindTagName(fs, "gps "))
                 {
                     fs.Close();
-                    return (int)eMovieType.mov;
+                    return eMovieType.mov;
                 }
                 fs.Close();
-                return (int)eMovieType.mov_hybrid;
+                return eMovieType.mov_hybrid;
             }
             fs.Close();
             if (strFormat.Equals("mp42"))
             {
-                return (int)eMovieType.mp4;
+                return eMovieType.mp4;
             }
-            return (int)eMovieType.unknown;
+            return eMovieType.unknown;
         }
 
         private static int GetGpsInfoCount_Mov(String strFullName)
@@ -392,24 +392,24 @@ namespace ValnoRia
 
         public static int ExtractGpsInfo(String strFullName)
         {
-            _iMovieType = CheckMovieType(strFullName);
+            _eMovieType = CheckMovieType(strFullName);
             _iGpsEntryCount = 0;
 
-            if (_iMovieType == (int)eMovieType.mov)
+            if (_eMovieType == eMovieType.mov)
             {
                 if ((_iGpsEntryCount = LimitEntryCount(GetGpsInfoCount_Mov(strFullName))) > 0)
                 {
                     GetGpsInfo_Mov(strFullName);
                 }
             }
-            else if (_iMovieType == (int)eMovieType.mp4)
+            else if (_eMovieType == eMovieType.mp4)
             {
                 if ((_iGpsEntryCount = LimitEntryCount(GetGpsInfoCount_Mp4(strFullName))) > 0)
                 {
                     GetGpsInfo_Mp4(strFullName);
                 }
             }
-            else if (_iMovieType == (int)eMovieType.mov_hybrid)
+            else if (_eMovieType == eMovieType.mov_hybrid)
             {
                 if ((_iGpsEntryCount = LimitEntryCount(GetGpsInfoCount_Mp4(strFullName))) > 0)
                 {
