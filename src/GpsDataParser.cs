@@ -421,13 +421,11 @@ namespace ValnoRia
 
         public static GPS_INFO GetNextGpsData(int iTimeSec)
         {
-            int _iCurGpsEntry = iTimeSec;
-
-            if (_iCurGpsEntry >= _iGpsEntryCount)
+            if (iTimeSec >= _iGpsEntryCount)
             {
-                _iCurGpsEntry = _iGpsEntryCount - 1;
+                iTimeSec = _iGpsEntryCount - 1;
             }
-            return _arrGpsData[_iCurGpsEntry];
+            return _arrGpsData[iTimeSec];
         }
     }
 }
