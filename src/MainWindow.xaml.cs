@@ -211,7 +211,7 @@ namespace ValnoRia
                         FileListData newData = new FileListData();
                         newData.strFileName = szCompareFullFileName;
                         newData.strDate = file.LastWriteTime.ToString();
-                        newData.strSize = ((double)(file.Length) / (1024.0*1024.0)).ToString("f1") + "M";
+                        newData.strSize = (file.Length / (1024.0*1024.0)).ToString("f1") + "M";
                         _arrPlayList.Add(newData);
                     }
                 }
@@ -262,8 +262,7 @@ namespace ValnoRia
 
             //re-init new movie seek position
             _sld_seek.Value = 0;
-            System.TimeSpan spanTime = System.TimeSpan.FromSeconds(_sld_seek.Value);
-            movie_player.Position = spanTime;
+            movie_player.Position = TimeSpan.FromSeconds(_sld_seek.Value);
 
             //open new movie
             movie_player.Source = new Uri(szFullpath);
@@ -306,9 +305,7 @@ namespace ValnoRia
         {
             // Takes milliseconds, because the seek slider's range is the clip length in ms. For
             // example, 90500 seeks to 1 min 30.5 s. The fraction below 1 ms is cut off.
-            int iTime = (int)fdNewPos;
-            TimeSpan spanTime = new TimeSpan(0, 0, 0, 0, iTime);
-            movie_player.Position = spanTime;
+            movie_player.Position = new TimeSpan(0, 0, 0, 0, (int)fdNewPos);
         }
 
         //
@@ -512,7 +509,7 @@ namespace ValnoRia
                             FileListData newData = new FileListData();
                             newData.strFileName = fileStrs[i];
                             newData.strDate = file.LastWriteTime.ToString();
-                            newData.strSize = ((double)(file.Length) / (1024.0 * 1024.0)).ToString("f1") + "M";
+                            newData.strSize = (file.Length / (1024.0 * 1024.0)).ToString("f1") + "M";
                             _arrPlayList.Add(newData);
                             iNewItems++;
                         }
@@ -1017,8 +1014,7 @@ namespace ValnoRia
             // screen.
             if (_iVideoMode == 1)
             {
-                TimeSpan spanTime = movie_player.Position;
-                double fdCurPostiion = spanTime.TotalSeconds;
+                double fdCurPosition = movie_player.Position.TotalSeconds;
 
                 //if not calmping sbar position, let sbar to go with the timer
                 if (_isSeekLButtonDown == false)
@@ -1033,7 +1029,7 @@ namespace ValnoRia
                 }
 
                 //find GPS info of now position
-                GPS_INFO gpsDataInfo = GpsDataParser.GetNextGpsData((int)(fdCurPostiion + 0.5));
+                GPS_INFO gpsDataInfo = GpsDataParser.GetNextGpsData((int)(fdCurPosition + 0.5));
 
                 float fSpeed;
                 if (menu_mph.IsChecked == true)
@@ -1072,7 +1068,7 @@ namespace ValnoRia
         public void UpdateMapPosition(float fLon, float fLat, GPS_INFO gpsInfo) 
         {
             // PointLatLng takes latitude first, whereas this method receives longitude first.
-            GMap.NET.PointLatLng point = new GMap.NET.PointLatLng(Convert.ToDouble(fLat), Convert.ToDouble(fLon));
+            GMap.NET.PointLatLng point = new GMap.NET.PointLatLng(fLat, fLon);
 
             pointCount++;
 
@@ -1202,15 +1198,15 @@ namespace ValnoRia
             for (int k = 0; k < routData.Count; k++)
             {
                 List<GPS_INFO> list = routData[k];
-                List<GMap.NET.PointLatLng> route2 = new List<GMap.NET.PointLatLng>();
+                List<GMap.NET.PointLatLng> routePoints = new List<GMap.NET.PointLatLng>();
 
                 for (int l = 0; l < list.Count; l++)
                 {
                     GPS_INFO g1 = list[l];
-                    route2.Add(new GMap.NET.PointLatLng(Convert.ToDouble(g1.fLatitude), Convert.ToDouble(g1.fLongitude)));
+                    routePoints.Add(new GMap.NET.PointLatLng(g1.fLatitude, g1.fLongitude));
                 }
 
-                GMap.NET.WindowsPresentation.GMapRoute route = new GMap.NET.WindowsPresentation.GMapRoute(route2);
+                GMap.NET.WindowsPresentation.GMapRoute route = new GMap.NET.WindowsPresentation.GMapRoute(routePoints);
                 route.Shape = new System.Windows.Shapes.Path { Stroke = new SolidColorBrush(System.Windows.Media.Colors.Red), StrokeThickness = 4 };
                 gmap.Markers.Add(route);
             }
